@@ -1,0 +1,214 @@
+using Common.NET;
+using Kaliko.ImageLibrary;
+using Kaliko.ImageLibrary.Filters;
+using System;
+using System.IO;
+using System.Xml;
+using IOPath = System.IO.Path;
+
+namespace SIDEXIS_iX_Server
+{
+    class ServerFolder
+    {
+        private Reporter _Reporter;
+        private string _strPath;
+        private string _strTemp;
+        public ServerFolder()
+        {
+            _Reporter = Reporter.getInstance();
+        }
+
+        public string Path
+        {
+            get
+            {
+                return _strPath;
+            }
+            set
+            {
+                _strPath = value;
+            }
+        }
+
+        public string Temp
+        {
+            get
+            {
+                return _strTemp;
+            }
+            set
+            {
+                _strTemp = value;
+            }
+        }
+
+        public XmlReader GetContent(string strRelPath)
+        {
+            XmlNode node;
+            int nIDCnt = 0;
+            string strRelPathTemp = "";
+            if (strRelPath.CompareTo("root") == 0)
+                strRelPathTemp = "";
+            else
+                strRelPathTemp = strRelPath;
+
+
+            string strAbsFolder = IOPath.Combine(_strPath, strRelPathTemp);
+            _Reporter.Diagnose("get serverfolder=" + strAbsFolder);
+            XmlDocument docXML = new XmlDocument();
+            XmlDeclaration xmldecl;
+            xmldecl = docXML.CreateXmlDeclaration("1.0", "utf-8", null);
+
+            XmlElement files = docXML.CreateElement("FILES");
+            docXML.InsertBefore(xmldecl, docXML.DocumentElement);
+            XmlNode root = docXML.AppendChild(files);
+            AddAttribute("folder", strRelPath, root);
+
+            DirectoryInfo extraDir = new DirectoryInfo(strAbsFolder);
+            if (extraDir.Exists)
+            {
+                DirectoryInfo[] subDirs = extraDir.GetDirectories();
+                foreach (DirectoryInfo subDir in subDirs)
+                {
+                    node = AddElement("FILE", "", root);
+                    AddAttribute("type", "folder", node);
+
+                    SetElement("Name", subDir.Name, node);
+                }
+
+                FileInfo[] files2 = extraDir.GetFiles();
+                foreach (FileInfo file in files2)
+                {
+                    string strExtension = file.Extension.ToUpper();
+                    if (strExtension.CompareTo(".JPG") == 0 || strExtension.CompareTo(".TIF") == 0 || strExtension.CompareTo(".TIFF") == 0)
+                    {
+                        node = AddElement("FILE", "", root);
+                        AddAttribute("type", "file", node);
+                        AddAttribute("id", nIDCnt.ToString(), node);
+                        nIDCnt++;
+                        SetElement("Name", file.Name, node);
+                    }
+                }
+            }
+            string strOut = IOPath.Combine(_strTemp, "Folders.xml");
+            docXML.Save(strOut);
+            return XmlReader.Create(strOut);
+        }
+
+        public Stream GetServerFile(string strRelPathFilename)
+        {
+            string strAbsFolder = IOPath.Combine(_strPath, strRelPathFilename);
+            _Reporter.Diagnose("get serverfile=" + strAbsFolder);
+            if(File.Exists(strAbsFolder) == false)
+            {
+                _Reporter.Warning("File not found:" + strAbsFolder);
+                return null;
+            }
+
+            return File.OpenRead(strAbsFolder);
+        }
+
+        public Stream GetServerFileThumbnail(string strRelPathFilename, int nWidth, int nHeight)
+        {
+            FileStream fileStream = null;
+            string strAbsFolder = IOPath.Combine(_strPath, strRelPathFilename);
+            _Reporter.Diagnose("get serverfile thumbnail=" + strAbsFolder);
+            if (File.Exists(strAbsFolder) == false)
+            {
+                _Reporter.Warning("File not found:" + strAbsFolder);
+                return null;
+            }
+
+            KalikoImage kimg = new KalikoImage(strAbsFolder);
+            KalikoImage kimgThumb = kimg.GetThumbnailImage(nWidth, nHeight, ThumbnailMethod.Fit); 
+            kimgThumb.ApplyFilter(new UnsharpMaskFilter(1.4, 0.82));
+            string strDirTemp = IOPath.Combine(_strTemp, "temp");
+            if (Directory.Exists(strDirTemp) == false)
+            {
+                Directory.CreateDirectory(strDirTemp);
+            }
+
+            string strFilename = IOPath.GetFileName(strAbsFolder);
+            string strNewFilename = IOPath.Combine(strDirTemp, strFilename);
+
+            fileStream = File.Create(strNewFilename);
+            kimgThumb.SaveJpg(fileStream, 99);
+            fileStream.Flush();
+            fileStream.Close();
+            fileStream = File.OpenRead(strNewFilename);
+
+            return fileStream;
+        }
+
+        public void DeleteServerFileThumbnail(string strRelPathFilename)
+        {
+            _Reporter.Diagnose("delete serverfile thumbnail=" + strRelPathFilename);
+            string strDirTemp = IOPath.Combine(_strTemp, "temp");
+            if (Directory.Exists(strDirTemp) == false)
+            {
+                return;
+            }
+            string strFilename = IOPath.GetFileName(strRelPathFilename);
+            string strNewFilename = IOPath.Combine(strDirTemp, strFilename);
+            if(File.Exists(strNewFilename) == false)
+            {
+                return;
+            }
+
+            try
+            {
+                File.Delete(strNewFilename);
+            }
+            catch (Exception e)
+            {
+                _Reporter.Exception("delete serverfile thumbnail exception: ", e);
+            }
+        }
+
+        public static void Test()
+        {
+            string strRelPath = @"C:\Dokumente und Einstellungen\Admin\Eigene Dateien\2011 Kühtai";
+            ServerFolder serverFolder = new ServerFolder();
+            serverFolder.Path = strRelPath;
+            serverFolder.Temp = strRelPath;
+            XmlReader reader = serverFolder.GetContent(".");
+            reader.Close();
+            reader = serverFolder.GetContent("Subfolder 1");
+            reader.Close();
+        }
+
+        private static XmlNode AddElement(string tagName, string textContent,  XmlNode parent)
+        {
+                XmlNode node = parent.OwnerDocument.CreateElement(tagName);
+                parent.AppendChild(node);
+                if (textContent != null)
+                {
+                    node.InnerText = textContent;
+                }
+                return node;           
+        }
+
+        private static XmlNode SetElement(string tagName, string textContent, XmlNode parent)
+        {
+                XmlNode node = parent.SelectSingleNode(tagName);
+                if (node == null)
+                {
+                    return AddElement(tagName, textContent, parent);
+                }
+                else
+                {
+                    node.InnerText = textContent;
+                    return node;
+                }           
+        }
+
+        private static XmlNode AddAttribute(string attributeName, string textContent, XmlNode parent)
+        {
+
+                XmlNode node = parent.OwnerDocument.CreateAttribute(attributeName);
+                ((XmlAttribute)node).Value = textContent;
+                parent.Attributes.Append((XmlAttribute)node);
+                return node;           
+        }
+    }
+}
