@@ -310,7 +310,7 @@ namespace SIDEXIS_iX_Server
         }
 
         /// <summary>
-        /// Creates the COM options manager from its CLSID on first use and reuses that instance for
+        /// Creates the options manager on first use and reuses that instance for
         /// the life of this object.
         /// </summary>
         private IOptionsManager GetOptionsManager()
@@ -320,8 +320,7 @@ namespace SIDEXIS_iX_Server
                 return _manager;
             }
 
-            var t = Marshal.GetTypeFromCLSID(new Guid("A18DA11D-3CBC-4614-8D64-955818822CAF"));
-            _manager = (OptionsManager) Activator.CreateInstance(t);
+            _manager = new OptionsManager();
             return _manager;
         }
     }

@@ -84,8 +84,7 @@ namespace SIDEXIS_iX_Server
             string strBaseUrl = "https://localhost:" + strIPPort;
 
             // configure the binding
-            WebHttpBinding webBind = new WebHttpBinding();
-            webBind.Security.Mode = WebHttpSecurityMode.Transport;
+            WebHttpBinding webBind = new WebHttpBinding(WebHttpSecurityMode.Transport);
             webBind.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
             webBind.MaxReceivedMessageSize = _maxBufSize;
             webBind.MaxBufferSize = (int)_maxBufSize;

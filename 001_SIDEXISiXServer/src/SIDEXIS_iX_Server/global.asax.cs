@@ -20,7 +20,7 @@ namespace SIDEXIS_iX_Server
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
 
-    public class SidexisService : IDisposable
+    public class SidexisService
     {
         /// <summary>
         /// Returns a simple string that means that this service is a SIDEXIS server.
