@@ -27,8 +27,7 @@ namespace SetupUtil
 					return 0;
 				case "TEST":
 					PrepareRestServicePrerequisistes(args[1]);
-					// TEST runs the preparation but still exits with -1.
-					break;
+					return 0;
 
 			}
 			return -1;
@@ -93,7 +92,7 @@ namespace SetupUtil
 		{
 			var certs = new X509Certificate2Collection();
 			var stream = Assembly.GetAssembly(typeof(Program)).GetManifestResourceStream("SetupUtil.Resources.SidexisiX_SSL.pfx");
-		    var data = new byte[6000]; //hope it will never be bigger than 6000
+		    var data = new byte[stream.Length];
 		    stream.Read(data, 0, data.Length);
             stream.Close();
 			// MachineKeySet with PersistKeySet keeps the private key in the machine key store

@@ -32,7 +32,7 @@ namespace SIDEXIS_iX_Server
 
             string str2 = Encoding.UTF8.GetString(Convert.FromBase64String(value));
             string[] strArray = new string[2];
-            strArray = str2.Split(':');
+            strArray = str2.Split(new[] { ':' }, 2);
 
             if (username == null || password == null)
             {

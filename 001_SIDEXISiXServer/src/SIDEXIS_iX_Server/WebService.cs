@@ -90,7 +90,7 @@ namespace SIDEXIS_iX_Server
             webBind.MaxBufferSize = (int)_maxBufSize;
 
             // create service end point
-            _sh.AddServiceEndpoint(typeof(SidexisService), webBind, strBaseUrl);
+            ServiceEndpoint endpoint = _sh.AddServiceEndpoint(typeof(SidexisService), webBind, strBaseUrl);
             if (_fieldTracing)
             {
                 // add the message inspector to enable field level tracing
@@ -99,6 +99,8 @@ namespace SIDEXIS_iX_Server
             }
 
             _sh.Authorization.ServiceAuthorizationManager = new RESTServiceAuthorizationManager();
+            foreach (OperationDescription operation in endpoint.Contract.Operations)
+                operation.Behaviors.Add(new AuthorizationBehavior(_sh.Authorization.ServiceAuthorizationManager));
 
             _sh.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new RESTUsernamePasswordValidator();
             _sh.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = System.ServiceModel.Security.UserNamePasswordValidationMode.Custom;
