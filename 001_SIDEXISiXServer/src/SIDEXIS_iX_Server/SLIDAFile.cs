@@ -116,6 +116,11 @@ namespace SIDEXIS_iX_Server
       w.Write((byte)13);
       w.Write((byte)10);
 
+      string strImageType = data.ImageType;
+      int x = strImageType.Length;
+      if (x!=4) {
+        strImageType="  "+strImageType.Trim();
+      }
       size = 4;
       size += 1 + data.OrderNo.Length;
       size += 1 + _encoding.GetByteCount(data.Name);
@@ -124,7 +129,7 @@ namespace SIDEXIS_iX_Server
       size += 1 + data.ExtCardIndex.Length;
       size += 1 + data.Sex.Length;
       size += 1 + data.Pregnacy.Length;
-      size += 1 + data.ImageType.Length;
+      size += 1 + strImageType.Length;
       size += 1 + data.Reason.Length;
       size += 1 + strComputer.Length;
       size += 1 + strDate.Length;
@@ -149,11 +154,6 @@ namespace SIDEXIS_iX_Server
       w.Write((byte)0);
       w.Write(data.Pregnacy.ToCharArray());
       w.Write((byte)0);
-      string strImageType = data.ImageType;
-      int x = strImageType.Length;
-      if (x!=4) {
-        strImageType="  "+strImageType.Trim();
-      }
       w.Write(strImageType.ToCharArray());
       w.Write((byte)0);
       w.Write(data.Reason.ToCharArray());
@@ -349,8 +349,8 @@ namespace SIDEXIS_iX_Server
          XmlNode xmlParent=xmlDoc.SelectSingleNode("/PATIENTS");
          string doc = xmlDoc.OuterXml;
          xpathString="/PATIENTS/PATIENT/NAME[text() = " + XPathLiteral(StringTokens[1]) + "]";
-         // xmlNode does already link to the patient already if available
-         xmlNode=xmlDoc.SelectSingleNode(xpathString);
+         // the parent of the NAME element is the patient, if available
+         xmlNode=xmlDoc.SelectSingleNode(xpathString)?.ParentNode;
          if (xmlNode==null)
          {
             // Add Patient
@@ -848,7 +848,7 @@ namespace SIDEXIS_iX_Server
       parent.AppendChild(element);
       if (textContent!=null)
       {
-        element.InnerXml=textContent;
+        element.InnerText=textContent;
       }
       return element;
     }
@@ -860,7 +860,7 @@ namespace SIDEXIS_iX_Server
       {
         return AddElement(tagName, textContent, parent);
       }
-      element.InnerXml=textContent;
+      element.InnerText=textContent;
       return element;
     }
 

@@ -278,7 +278,7 @@ namespace SIDEXIS_iX_Server
             int requestPageIndex = start / ThumbnailsPageSize;
             int requestPageSize = requestImageCount;
 
-            int imageIndex = start - 1;
+            int imageIndex = start;
 
             bool doPageAll = false;
             if (requestPageIndex == 0)
@@ -638,7 +638,7 @@ namespace SIDEXIS_iX_Server
                         deviceType = "SIDEXIS iX via iPad",
                         deviceSoftware = Helper.Helper.SidexisIxServerVersion()
                     },
-                                    flimInfo = new
+                                    filmInfo = new
                     {
                         format = "",
                         size = 0
@@ -1044,6 +1044,7 @@ namespace SIDEXIS_iX_Server
                 // save image as jpg
                 MemoryStream outfile = new MemoryStream();
                 ms.Save(outfile, ImageFormat.Jpeg);
+                outfile.Seek(0, SeekOrigin.Begin);
                 file.Dispose();
 
                 return PutImageToPatient(user, patientID, outfile); 

@@ -247,8 +247,8 @@ namespace SIDEXIS_iX_Server.Sidexis_4
 
         public bool IsSubsamplingRequired(string clientData, string mediaId)
         {
-            // Only clients starting with "RAM=2" are considered; any other value returns false.
-            if (clientData.ToUpper().StartsWith("RAM=2"))
+            // As in the header overload: every client except "RAM=4" is considered; empty client data never is.
+            if (!string.IsNullOrEmpty(clientData) && !clientData.ToUpper().StartsWith("RAM=4"))
             {
                 // To improve performance Subsampling is skipped when a subsampled volume is already available.
                 if (!string.IsNullOrEmpty(GetSubsampledVolumeHeader(mediaId)))

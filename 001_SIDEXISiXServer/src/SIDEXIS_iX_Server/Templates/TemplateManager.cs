@@ -181,14 +181,14 @@ namespace SIDEXIS_iX_Server.Templates
         }
 
         /// <summary>
-        /// Text is set as InnerXml, so markup characters in it are parsed rather than escaped.
+        /// Text is set as InnerText, so markup characters in it are escaped.
         /// </summary>
         private static XmlNode AddElement(string tagName, string textContent, XmlNode parent)
         {
             XmlNode xmlNodeLocal = parent.OwnerDocument.CreateElement(tagName);
             parent.AppendChild(xmlNodeLocal);
             if (textContent != null)
-                xmlNodeLocal.InnerXml = textContent;
+                xmlNodeLocal.InnerText = textContent;
             return xmlNodeLocal;
         }
 
@@ -201,7 +201,7 @@ namespace SIDEXIS_iX_Server.Templates
             if (node == null)
                 return AddElement(tagName, textContent, parent);
 
-            node.InnerXml = textContent;
+            node.InnerText = textContent;
             return node;
         }
 
