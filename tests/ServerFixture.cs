@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Xml.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -102,7 +103,9 @@ namespace Tests
             var config = XDocument.Load(file);
             config.Root.Element("appSettings").Elements("add").First(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
             config.Save(file);
-            ConfigurationManager.RefreshSection("appSettings");
+            // Mono's RefreshSection keeps the loaded configuration: it is dropped so the file is read again.
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(system, null);
         }
 
         public static void BindCertificate(int port)
