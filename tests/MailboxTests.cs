@@ -143,6 +143,22 @@ namespace Tests
         }
 
         [Fact]
+        public void SimulationModeAnswersWithTheTestPatientsBesideTheProgram()
+        {
+            ServerFixture.Setting("Simulation", "true");
+            try
+            {
+                XmlReader reader = new SLIDAMailbox().Read(ServerFixture.User, "*", _server.UserFolder(ServerFixture.User), "");
+                Assert.Equal("Simulation", (string)XElement.Load(reader).Element("PATIENT").Element("NAME"));
+                reader.Close();
+            }
+            finally
+            {
+                ServerFixture.Setting("Simulation", "false");
+            }
+        }
+
+        [Fact]
         public void FilesOutsideTheUserFolderAreRefused()
         {
             string userFolder = _server.UserFolder(ServerFixture.User);
