@@ -40,9 +40,9 @@ namespace Tests
             Setting("Port", Port.ToString());
             Setting("DBPort", DbPort.ToString());
             BindCertificate(Port);
-            _db = Process.Start(new ProcessStartInfo("/usr/bin/python3", Quote(Path.Combine(Root, "stubs/sidexis4-db/server.py")) + " --port " + DbPort) { UseShellExecute = false, RedirectStandardOutput = true });
-            _db.OutputDataReceived += (s, e) => { };
+            _db = Process.Start(new ProcessStartInfo("/usr/bin/python3", Quote(Path.Combine(Root, "stubs/sidexis4-db/server.py")) + " --port " + DbPort) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             _db.BeginOutputReadLine();
+            _db.BeginErrorReadLine();
             WaitForPort(DbPort);
 
             var saved = new Users();
