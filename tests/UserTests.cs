@@ -27,6 +27,16 @@ namespace Tests
 
         private string SavedUsers { get { return File.ReadAllText(Path.Combine(_server.Run, "config/Users.xml")); } }
 
+        /// <summary>
+        /// The ToStation section of a partner: OffManName&lt;n&gt; in OfficeManagement goes with
+        /// ToStation&lt;n&gt;, a bare OffManName with ToStation1.
+        /// </summary>
+        private static string Station(IniFile sifiledb, string partner, out string key)
+        {
+            key = sifiledb.iniGetKeysAndValues("OfficeManagement").Single(l => l.EndsWith("=" + partner)).Split('=')[0];
+            return "ToStation" + (key == "OffManName" ? "1" : key.Replace("OffManName", ""));
+        }
+
         [Fact]
         public void AddAndRemoveBelow44UseOrderProductionConfiguration()
         {
@@ -57,8 +67,8 @@ namespace Tests
                 MainForm._Users = new Users();
                 _server.AddUser("tablet", "t1", "");
                 var sifiledb = new IniFile(Path.Combine(_server.Run, "sidexis/sifiledb.ini"));
-                string key = sifiledb.iniGetKeysAndValues("OfficeManagement").Single(l => l.EndsWith("=tablet")).Split('=')[0];
-                Assert.Equal(Path.Combine(_server.UserFolder("tablet"), "SLIDA/FromSidexis.sdx"), sifiledb.IniReadValue("ToStation" + key.Replace("OffManName", ""), "File").Replace('\\', '/'));
+                string station = Station(sifiledb, "tablet", out _);
+                Assert.Equal(Path.Combine(_server.UserFolder("tablet"), "SLIDA/FromSidexis.sdx"), sifiledb.IniReadValue(station, "File").Replace('\\', '/'));
                 Assert.Equal("1", sifiledb.IniReadValue("tablet", "AutoMailNew"));
                 Assert.Equal("SyncSLIDASettingsToSidexis4", options.GetOption("{4F7310B1-1C46-4A7E-95C8-32FCECE48034}", ""));
             }
@@ -79,8 +89,7 @@ namespace Tests
                 MainForm._Users = new Users();
                 _server.AddUser("xguser", "x1", "");
                 var sifiledb = new IniFile(Path.Combine(_server.Run, "sidexis/sifiledb.ini"));
-                string key = sifiledb.iniGetKeysAndValues("OfficeManagement").Single(l => l.EndsWith("=xguser")).Split('=')[0];
-                string station = "ToStation" + (key == "OffManName" ? "1" : key.Replace("OffManName", ""));
+                string station = Station(sifiledb, "xguser", out string key);
                 Assert.Equal(Path.Combine(_server.UserFolder("xguser"), "SLIDA/FromSidexis.sdx"), sifiledb.IniReadValue(station, "File").Replace('\\', '/'));
                 Assert.Equal("jpg", sifiledb.IniReadValue("xguser", "SuffixXP"));
                 Assert.Equal("1", new IniFile(Path.Combine(_server.Run, "sidexis/sidexis.ini")).IniReadValue("Config", "AutoGetReqXRay"));

@@ -23,7 +23,7 @@ namespace Common.NET
             var entries = Section(Read(), section);
             if (entries == null) return "";
             var line = entries.Lines.FirstOrDefault(l => Same(KeyOf(l), key));
-            return line == null ? "" : line.Substring(line.IndexOf('=') + 1).Trim();
+            return line == null ? "" : ValueOf(line);
         }
 
         public List<string> IniGetKeys(string section)
@@ -35,7 +35,7 @@ namespace Common.NET
         public List<string> iniGetKeysAndValues(string section)
         {
             var entries = Section(Read(), section);
-            return entries == null ? new List<string>() : entries.Lines.Select(l => KeyOf(l) + "=" + l.Substring(l.IndexOf('=') + 1).Trim()).ToList();
+            return entries == null ? new List<string>() : entries.Lines.Select(l => KeyOf(l) + "=" + ValueOf(l)).ToList();
         }
 
         public void IniWriteValue(string section, string key, string value)
@@ -108,6 +108,11 @@ namespace Common.NET
         private static string KeyOf(string line)
         {
             return line.Substring(0, line.IndexOf('=')).Trim();
+        }
+
+        private static string ValueOf(string line)
+        {
+            return line.Substring(line.IndexOf('=') + 1).Trim();
         }
 
         private static bool Same(string a, string b)

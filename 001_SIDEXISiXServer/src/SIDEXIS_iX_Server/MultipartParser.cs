@@ -59,7 +59,7 @@ namespace SIDEXIS_iX_Server
                 }
                 else if (!onlyFile)
                 {
-                    MyContents.Add(new MyContent { PropertyName = HeaderValue(headers, "name"), StringData = Encoding.UTF8.GetString(_bytes.GetBytes(content)) });
+                    MyContents.Add(new MyContent { PropertyName = HeaderValue(headers, "name"), StringData = Utf8(content) });
                 }
             }
         }
@@ -71,7 +71,15 @@ namespace SIDEXIS_iX_Server
             if (index < 0)
                 return null;
             index += key.Length;
-            return Encoding.UTF8.GetString(_bytes.GetBytes(headers.Substring(index, headers.IndexOf('"', index) - index)));
+            return Utf8(headers.Substring(index, headers.IndexOf('"', index) - index));
+        }
+
+        /// <summary>
+        /// The UTF-8 text of a stretch of the body.
+        /// </summary>
+        private static string Utf8(string bytes)
+        {
+            return Encoding.UTF8.GetString(_bytes.GetBytes(bytes));
         }
 
         public void Dispose()

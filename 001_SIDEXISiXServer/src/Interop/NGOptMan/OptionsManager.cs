@@ -2,7 +2,6 @@ namespace Interop.NGOptMan
 {
 	using System;
 	using System.IO;
-	using System.Linq;
 	using Common.NET;
 
 	/// <summary>
