@@ -56,10 +56,10 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(temp, "temp", "a & b.jpg")));
         }
 
-        private static HttpStatusCode Post(string path, string fileName, byte[] file)
+        private static HttpStatusCode Post(string path, string fileName, byte[] file, int port = ServerFixture.Port)
         {
             byte[] body = Client.Multipart("BoUnD", new Dictionary<string, string>(), fileName, file);
-            return Client.Call("POST", path, out _, content: body, contentType: "multipart/form-data; boundary=BoUnD");
+            return Client.Call("POST", path, out _, content: body, contentType: "multipart/form-data; boundary=BoUnD", port: port);
         }
 
         [Fact]
@@ -109,6 +109,11 @@ namespace Tests
             {
                 Console.SetOut(log);
                 service.Start(port.ToString());
+                // Raw bodies (Stream parameters and replies) are traced without being read as XML.
+                byte[] settings = Encoding.UTF8.GetBytes("settings\r\n--traced");
+                Assert.Equal(HttpStatusCode.OK, Post("/Backup", "traced.cfg", settings, port));
+                Assert.Equal(HttpStatusCode.OK, Client.Call("GET", "/Restore/traced.cfg", out byte[] restored, port: port));
+                Assert.Equal(settings, restored);
                 Assert.Equal(HttpStatusCode.OK, Client.Call("GET", "/Version", out _, port: port));
             }
             finally
@@ -119,6 +124,8 @@ namespace Tests
             }
             Assert.Contains("Request https://localhost:" + port + "/Version", log.ToString());
             Assert.Contains("Reply: <Server>", log.ToString());
+            Assert.Contains("Request https://localhost:" + port + "/Backup: raw data", log.ToString());
+            Assert.Contains("Reply: raw data", log.ToString());
         }
     }
 }

@@ -3,6 +3,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
 using Common.NET;
 
 namespace SIDEXIS_iX_Server
@@ -26,6 +27,9 @@ namespace SIDEXIS_iX_Server
 
         private static string Trace(ref Message message)
         {
+            // A raw body (Stream parameter or reply) is no XML: it is left unread.
+            if (message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out object format) && ((WebBodyFormatMessageProperty)format).Format == WebContentFormat.Raw)
+                return "raw data";
             MessageBuffer buffer = message.CreateBufferedCopy(int.MaxValue);
             message = buffer.CreateMessage();
             return buffer.CreateMessage().ToString();
