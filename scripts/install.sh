@@ -1,7 +1,7 @@
 #!/bin/bash
 # Installs what the build, the tests and the start need on a fresh Debian machine.
 set -e
-PACKAGES="mono-complete libgdiplus xvfb xauth python3-pil curl"
+PACKAGES="mono-complete libgdiplus xvfb xauth python3-pil curl gcc libc6-dev"
 missing=$(for p in $PACKAGES; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -qq

@@ -9,7 +9,7 @@ RUN=$ROOT/.run
 PORT=9443
 scripts/install.sh
 dotnet build -c Release -v q -nologo 001_SIDEXISiXServer/src/SIDEXIS_iX_Server/SIDEXIS_iX_Server.csproj
-scripts/layout.sh "$RUN" "${SIDEXIS_VERSION:-4.2}"
+scripts/layout.sh "$RUN"
 httpcfg -del -port $PORT >/dev/null 2>&1 || true
 httpcfg -add -port $PORT -p12 002_SetupUtil/src/Resources/SidexisiX_SSL.pfx -pwd PFX_PASSWORD_PLACEHOLDER >/dev/null
 /usr/bin/python3 stubs/sidexis4-db/server.py --port 18080 > "$RUN/db.log" 2>&1 &

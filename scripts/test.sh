@@ -10,7 +10,6 @@ cd tests/bin/Release/net48
 set +e
 MONO_IOMAP=all xvfb-run -a mono "$RUNNER" Tests.dll -noshadow -parallel none -xml results.xml "$@"
 CODE=$?
-pkill -f "sidexis4-db/server.py --port 19080" || true
 set -e
 /usr/bin/python3 - <<'PY'
 import xml.etree.ElementTree as ET

@@ -66,18 +66,32 @@ namespace Tests
             Assert.Equal(before + 1, Starts());
         }
 
-        [Fact]
-        public void NewPatientAppendsAnNRecordAndStartsTheImagingProgram()
+        [Theory]
+        [InlineData("SIDEXIS4")]
+        [InlineData("XG")]
+        public void NewPatientAppendsAnNRecordAndStartsTheImagingProgram(string db)
         {
-            File.WriteAllBytes(ToSidexis, new byte[0]);
-            int starts = Starts();
-            string patient = "<PATIENT><NAME>Muster</NAME><FIRSTNAME>Max</FIRSTNAME><DATEOFBIRTH>19700101</DATEOFBIRTH>" +
-                             "<EXTCARDINDEX>42</EXTCARDINDEX><SEX>M</SEX><PERMANENTDENTIST>Dr. Kraus</PERMANENTDENTIST></PATIENT>";
-            Assert.Equal(HttpStatusCode.OK, Client.Call("POST", "/doc/Mailbox/Patient", out _, content: Encoding.UTF8.GetBytes(patient), contentType: "application/xml"));
+            Users users = MainForm._Users;
+            try
+            {
+                ServerFixture.Setting("DB", db);
+                MainForm._Users = new Users();
+                MainForm._Users.Add(new User(ServerFixture.User, ServerFixture.Password));
+                File.WriteAllBytes(ToSidexis, new byte[0]);
+                int starts = Starts();
+                string patient = "<PATIENT><NAME>Muster</NAME><FIRSTNAME>Max</FIRSTNAME><DATEOFBIRTH>19700101</DATEOFBIRTH>" +
+                                 "<EXTCARDINDEX>42</EXTCARDINDEX><SEX>M</SEX><PERMANENTDENTIST>Dr. Kraus</PERMANENTDENTIST></PATIENT>";
+                Assert.Equal(HttpStatusCode.OK, Client.Call("POST", "/doc/Mailbox/Patient", out _, content: Encoding.UTF8.GetBytes(patient), contentType: "application/xml"));
 
-            var record = Records(File.ReadAllBytes(ToSidexis)).Single();
-            Assert.Equal(new[] { "N", "Muster", "Max", "19700101", "42", "M", "Dr. Kraus", "" }, record);
-            WaitForStart(starts);
+                var record = Records(File.ReadAllBytes(ToSidexis)).Single();
+                Assert.Equal(new[] { "N", "Muster", "Max", "19700101", "42", "M", "Dr. Kraus", "" }, record);
+                WaitForStart(starts);
+            }
+            finally
+            {
+                ServerFixture.Setting("DB", "SIDEXIS4");
+                MainForm._Users = users;
+            }
         }
 
         [Fact]

@@ -90,8 +90,8 @@ namespace Tests
 
         public void Dispose()
         {
-            Form.Invoke((MethodInvoker)Form.Close);
-            try { _db.Kill(); } catch (InvalidOperationException) { }
+            try { Form.Invoke((MethodInvoker)Form.Close); }
+            finally { try { _db.Kill(); } catch (InvalidOperationException) { } }
         }
 
         /// <summary>
