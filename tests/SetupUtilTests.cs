@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using Xunit;
@@ -28,13 +29,13 @@ namespace Tests
 
         private string State { get { return File.Exists(_state) ? File.ReadAllText(_state) : ""; } }
 
-        private static int SidexisiXCertificates()
+        private static X509Certificate2Collection SidexisiXCertificates()
         {
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
-            int count = store.Certificates.Find(X509FindType.FindByIssuerName, "SidexisiX", false).Count;
+            X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByIssuerName, "SidexisiX", false);
             store.Close();
-            return count;
+            return found;
         }
 
         [Fact]
@@ -55,9 +56,10 @@ namespace Tests
 
             Assert.Equal(0, Run("INSTALLRESTSSL", "8443"));
             Assert.Equal(0, Run("installrestssl", "8443"));
-            Assert.Equal(1, SidexisiXCertificates());
+            X509Certificate2 certificate = Assert.Single(SidexisiXCertificates().Cast<X509Certificate2>());
             Assert.Contains("\"https://+:8443/\"", State);
             Assert.Contains("\"0.0.0.0:8443\"", State);
+            Assert.Contains("\"certhash\": \"" + certificate.Thumbprint + "\"", State);
 
             Assert.Equal(0, Run("REMOVEREST", "8443"));
             Assert.DoesNotContain("https://+:8443/", State);

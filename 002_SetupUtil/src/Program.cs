@@ -112,7 +112,7 @@ namespace SetupUtil
 		{
 			if (!IsValidPort(ipPort))
 				return;
-			var argument = "http add sslcert ipport=0.0.0.0:" + ipPort + " certhash=9CA0BD81384679B151CC22DCF78888839BC7E284 appid={f9773872-b1dd-4234-a4dd-b2750590ed70}";
+			var argument = "http add sslcert ipport=0.0.0.0:" + ipPort + " certhash=0074A7D3735F58F557D5A5551AE6806A42F23912 appid={f9773872-b1dd-4234-a4dd-b2750590ed70}";
 			RunProcess("netsh", argument);
 		}
 
