@@ -71,11 +71,8 @@ namespace Tests
         [InlineData("XG")]
         public void NewPatientAppendsAnNRecordAndStartsTheImagingProgram(string db)
         {
-            Users users = MainForm._Users;
-            try
+            ServerFixture.WithDatabase(db, () =>
             {
-                ServerFixture.Setting("DB", db);
-                MainForm._Users = new Users();
                 MainForm._Users.Add(new User(ServerFixture.User, ServerFixture.Password));
                 File.WriteAllBytes(ToSidexis, new byte[0]);
                 int starts = Starts();
@@ -86,12 +83,7 @@ namespace Tests
                 var record = Records(File.ReadAllBytes(ToSidexis)).Single();
                 Assert.Equal(new[] { "N", "Muster", "Max", "19700101", "42", "M", "Dr. Kraus", "" }, record);
                 WaitForStart(starts);
-            }
-            finally
-            {
-                ServerFixture.Setting("DB", "SIDEXIS4");
-                MainForm._Users = users;
-            }
+            });
         }
 
         [Fact]

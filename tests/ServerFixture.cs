@@ -108,6 +108,26 @@ namespace Tests
             system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(system, null);
         }
 
+        /// <summary>
+        /// Runs body with the DB setting and the users made anew for it, as the program starts with
+        /// that setting; then SIDEXIS4 and the fixture's users again.
+        /// </summary>
+        public static void WithDatabase(string db, Action body)
+        {
+            Users users = MainForm._Users;
+            try
+            {
+                Setting("DB", db);
+                MainForm._Users = new Users();
+                body();
+            }
+            finally
+            {
+                Setting("DB", "SIDEXIS4");
+                MainForm._Users = users;
+            }
+        }
+
         public static void BindCertificate(int port)
         {
             Exec("httpcfg", "-del -port " + port, false);

@@ -82,11 +82,8 @@ namespace Tests
         [Fact]
         public void AddAndRemoveForXGChangeSifiledbIni()
         {
-            Users users = MainForm._Users;
-            try
+            ServerFixture.WithDatabase("XG", () =>
             {
-                ServerFixture.Setting("DB", "XG");
-                MainForm._Users = new Users();
                 _server.AddUser("xguser", "x1", "");
                 var sifiledb = new IniFile(Path.Combine(_server.Run, "sidexis/sifiledb.ini"));
                 string station = Station(sifiledb, "xguser", out string key);
@@ -99,12 +96,7 @@ namespace Tests
                 Assert.Empty(sifiledb.IniGetKeys(station));
                 Assert.Empty(sifiledb.IniGetKeys("xguser"));
                 Assert.False(Directory.Exists(_server.UserFolder("xguser")));
-            }
-            finally
-            {
-                ServerFixture.Setting("DB", "SIDEXIS4");
-                MainForm._Users = users;
-            }
+            });
         }
     }
 }
