@@ -73,6 +73,7 @@ namespace Tests
             Assert.Contains("\"0.0.0.0:8444\"", State);
             Assert.Equal(255, Run());
             Assert.Equal(255, Run("UNKNOWN"));
+            Assert.Equal(255, Run("INSTALLRESTSSL"));
 
             File.Delete(_state);
             Assert.Equal(0, Run("INSTALLRESTSSL", "70000"));

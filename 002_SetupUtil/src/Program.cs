@@ -19,13 +19,13 @@ namespace SetupUtil
 			{
 				case "BONJOUR":
 					return SetBonjourPowermanagement();
-				case "INSTALLRESTSSL":
+				case "INSTALLRESTSSL" when args.Length > 1:
 					PrepareRestServicePrerequisistes(args[1]);
 					return 0;
-				case "REMOVEREST":
+				case "REMOVEREST" when args.Length > 1:
 					RemoveRestService(args[1]);
 					return 0;
-				case "TEST":
+				case "TEST" when args.Length > 1:
 					PrepareRestServicePrerequisistes(args[1]);
 					return 0;
 
@@ -171,7 +171,7 @@ namespace SetupUtil
 				WindowStyle = ProcessWindowStyle.Hidden,
 				UseShellExecute = false
 			};
-			Process process = Process.Start(processStartInfo);
+			using Process process = Process.Start(processStartInfo);
 			// Output is read to the end before WaitForExit so a full pipe buffer cannot block the
 			// child while this process waits for it.
 			string myAnswer = process.StandardOutput.ReadToEnd();
