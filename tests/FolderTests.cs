@@ -54,6 +54,12 @@ namespace Tests
                 Assert.Equal(new Size(64, 32), image.Size);
             serverFolder.DeleteServerFileThumbnail("a & b.jpg");
             Assert.False(File.Exists(Path.Combine(temp, "temp", "a & b.jpg")));
+
+            // Paths that lead out of the server folder are not served.
+            File.Copy(Path.Combine(folder, "a & b.jpg"), Path.Combine(_server.Run, "outside.jpg"), true);
+            Assert.Null(serverFolder.GetContent(".."));
+            Assert.Null(serverFolder.GetServerFile("../outside.jpg"));
+            Assert.Null(serverFolder.GetServerFileThumbnail(Path.Combine(_server.Run, "outside.jpg"), 64, 64));
         }
 
         private static HttpStatusCode Post(string path, string fileName, byte[] file, int port = ServerFixture.Port)

@@ -21,6 +21,8 @@ namespace Tests
             string text = Client.Text("GET", "/", out HttpStatusCode status, "preset", "secret");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Contains("This is a SIDEXIS iX server.", text);
+            // A second service cannot open on the port the program listens on, and says so.
+            Assert.False(new WebService().Start(ServerFixture.Port.ToString()));
         }
 
         [Fact]

@@ -63,10 +63,16 @@ namespace Tests
             Users users = MainForm._Users;
             try
             {
+                // A version that cannot be read counts as below 4.4: the station's mailbox file is used.
+                options.SetOption("SidexisInfo", "<SidexisInfo/>");
+                Assert.EndsWith("pdata/mailslot/ToSidexis.sdx", new Users().m_strToSidexisMailslot);
+
                 options.SetOption("SidexisInfo", "<SidexisInfo prettyversion=\"4.4\"/>");
                 MainForm._Users = new Users();
                 _server.AddUser("tablet", "t1", "");
+                _server.AddUser("tab", "t2", "");
                 var sifiledb = new IniFile(Path.Combine(_server.Run, "sidexis/sifiledb.ini"));
+                Assert.NotEqual(Station(sifiledb, "tablet", out _), Station(sifiledb, "tab", out _));
                 string station = Station(sifiledb, "tablet", out _);
                 Assert.Equal(Path.Combine(_server.UserFolder("tablet"), "SLIDA/FromSidexis.sdx"), sifiledb.IniReadValue(station, "File").Replace('\\', '/'));
                 Assert.Equal("1", sifiledb.IniReadValue("tablet", "AutoMailNew"));
@@ -84,9 +90,15 @@ namespace Tests
         {
             ServerFixture.WithDatabase("XG", () =>
             {
-                _server.AddUser("xguser", "x1", "");
+                // A free bare OffManName after a numbered partner is taken, with ToStation1.
                 var sifiledb = new IniFile(Path.Combine(_server.Run, "sidexis/sifiledb.ini"));
+                sifiledb.IniWriteValue("OfficeManagement", null, null);
+                sifiledb.IniWriteValue("OfficeManagement", "OffManName2", "other");
+                sifiledb.IniWriteValue("OfficeManagement", "OffManName", "");
+                _server.AddUser("xguser", "x1", "");
+                Assert.Equal("other", sifiledb.IniReadValue("OfficeManagement", "OffManName2"));
                 string station = Station(sifiledb, "xguser", out string key);
+                Assert.Equal("ToStation1", station);
                 Assert.Equal(Path.Combine(_server.UserFolder("xguser"), "SLIDA/FromSidexis.sdx"), sifiledb.IniReadValue(station, "File").Replace('\\', '/'));
                 Assert.Equal("jpg", sifiledb.IniReadValue("xguser", "SuffixXP"));
                 Assert.Equal("1", new IniFile(Path.Combine(_server.Run, "sidexis/sidexis.ini")).IniReadValue("Config", "AutoGetReqXRay"));

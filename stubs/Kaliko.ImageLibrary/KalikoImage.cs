@@ -15,7 +15,7 @@ namespace Kaliko.ImageLibrary
         Fit
     }
 
-    public class KalikoImage
+    public class KalikoImage : IDisposable
     {
         public Bitmap Image { get; private set; }
 
@@ -47,6 +47,11 @@ namespace Kaliko.ImageLibrary
                 g.DrawImage(Image, 0, 0, w, h);
             }
             return new KalikoImage(thumb);
+        }
+
+        public void Dispose()
+        {
+            Image.Dispose();
         }
 
         public void ApplyFilter(UnsharpMaskFilter filter)

@@ -47,7 +47,7 @@ namespace SIDEXIS_iX_Server
         {
           return false;
         }
-      FileStream fs = new FileStream(_strSLIDAFileName, FileMode.Append, 
+      using FileStream fs = new FileStream(_strSLIDAFileName, FileMode.Append, 
                     FileAccess.Write, FileShare.None);
       BinaryWriter w = new BinaryWriter(fs, _encoding);
 
@@ -188,7 +188,7 @@ namespace SIDEXIS_iX_Server
       {
          return false;
       }
-      FileStream fs = new FileStream(_strSLIDAFileName, FileMode.Append, 
+      using FileStream fs = new FileStream(_strSLIDAFileName, FileMode.Append, 
                                     FileAccess.Write, FileShare.None);
       BinaryWriter w = new BinaryWriter(fs, _encoding);
 
@@ -322,7 +322,7 @@ namespace SIDEXIS_iX_Server
         }
         catch (EndOfStreamException)
         {
-            // Nothing
+            r.Close();
         }
         return null;
     }
@@ -837,7 +837,7 @@ namespace SIDEXIS_iX_Server
       parent.InsertAfter(element, PrevNode);
       if (textContent!=null)
       {
-        element.InnerXml=textContent;
+        element.InnerText=textContent;
       }
       return element;
     }

@@ -303,8 +303,8 @@ namespace SIDEXIS_iX_Server
         {
             try
             {
-                m_fSimulationMode = Convert.ToBoolean(ConfigurationManager.AppSettings.Get("Simulation"));
                 m_strDBType = ConfigurationManager.AppSettings.Get("DB");
+                m_fSimulationMode = Convert.ToBoolean(ConfigurationManager.AppSettings.Get("Simulation"));
             }
             catch(Exception e)
             {

@@ -53,8 +53,10 @@ namespace SIDEXIS_iX_Server
                 strRelPathTemp = strRelPath;
 
 
-            string strAbsFolder = IOPath.Combine(_strPath, strRelPathTemp);
+            string strAbsFolder = GetAbsolutePath(strRelPathTemp);
             _Reporter.Diagnose("get serverfolder=" + strAbsFolder);
+            if (strAbsFolder == null)
+                return null;
             XmlDocument docXML = new XmlDocument();
             XmlDeclaration xmldecl;
             xmldecl = docXML.CreateXmlDeclaration("1.0", "utf-8", null);
@@ -97,9 +99,9 @@ namespace SIDEXIS_iX_Server
 
         public Stream GetServerFile(string strRelPathFilename)
         {
-            string strAbsFolder = IOPath.Combine(_strPath, strRelPathFilename);
+            string strAbsFolder = GetAbsolutePath(strRelPathFilename);
             _Reporter.Diagnose("get serverfile=" + strAbsFolder);
-            if(File.Exists(strAbsFolder) == false)
+            if(strAbsFolder == null || File.Exists(strAbsFolder) == false)
             {
                 _Reporter.Warning("File not found:" + strAbsFolder);
                 return null;
@@ -111,9 +113,9 @@ namespace SIDEXIS_iX_Server
         public Stream GetServerFileThumbnail(string strRelPathFilename, int nWidth, int nHeight)
         {
             FileStream fileStream = null;
-            string strAbsFolder = IOPath.Combine(_strPath, strRelPathFilename);
+            string strAbsFolder = GetAbsolutePath(strRelPathFilename);
             _Reporter.Diagnose("get serverfile thumbnail=" + strAbsFolder);
-            if (File.Exists(strAbsFolder) == false)
+            if (strAbsFolder == null || File.Exists(strAbsFolder) == false)
             {
                 _Reporter.Warning("File not found:" + strAbsFolder);
                 return null;
@@ -121,6 +123,7 @@ namespace SIDEXIS_iX_Server
 
             KalikoImage kimg = new KalikoImage(strAbsFolder);
             KalikoImage kimgThumb = kimg.GetThumbnailImage(nWidth, nHeight, ThumbnailMethod.Fit); 
+            kimg.Dispose();
             kimgThumb.ApplyFilter(new UnsharpMaskFilter(1.4, 0.82));
             string strDirTemp = IOPath.Combine(_strTemp, "temp");
             if (Directory.Exists(strDirTemp) == false)
@@ -135,6 +138,7 @@ namespace SIDEXIS_iX_Server
             kimgThumb.SaveJpg(fileStream, 99);
             fileStream.Flush();
             fileStream.Close();
+            kimgThumb.Dispose();
             fileStream = File.OpenRead(strNewFilename);
 
             return fileStream;
@@ -163,6 +167,16 @@ namespace SIDEXIS_iX_Server
             {
                 _Reporter.Exception("delete serverfile thumbnail exception: ", e);
             }
+        }
+
+        /// <summary>
+        /// The absolute path of a path relative to the server folder, or null when it leads out of it.
+        /// </summary>
+        private string GetAbsolutePath(string strRelPath)
+        {
+            string strRoot = IOPath.GetFullPath(string.IsNullOrEmpty(_strPath) ? "." : _strPath).TrimEnd(IOPath.DirectorySeparatorChar) + IOPath.DirectorySeparatorChar;
+            string strAbsPath = IOPath.GetFullPath(IOPath.Combine(strRoot, strRelPath));
+            return (strAbsPath + IOPath.DirectorySeparatorChar).StartsWith(strRoot, StringComparison.OrdinalIgnoreCase) ? strAbsPath : null;
         }
 
         public static void Test()

@@ -97,8 +97,9 @@ namespace SIDEXIS_iX_Server
                 reporter.Exception(ex);
             }
 
-            // InvariantCulture makes "4.4" parse with a dot whatever the machine's locale.
-            _sidexisVersion = Convert.ToDouble(strSidexisVersion, CultureInfo.InvariantCulture);
+            // InvariantCulture makes "4.4" parse with a dot whatever the machine's locale; a version
+            // that cannot be read counts as 0, below 4.4.
+            double.TryParse(strSidexisVersion, NumberStyles.Float, CultureInfo.InvariantCulture, out _sidexisVersion);
 
             // stationSpecificConfigurationPath is set only here. The XML-file branches of the add
             // and remove methods use it, and they also run only below 4.4.
@@ -259,7 +260,7 @@ namespace SIDEXIS_iX_Server
             {
                 foreach (var item in items)
                 {
-                    if (item.Contains("=" + strName))
+                    if (item.Substring(item.IndexOf('=') + 1) == strName)
                     {
                         reporter.Information("Communication partner " + strName + " already exists in Sidexis 4. No action.");
                         return;

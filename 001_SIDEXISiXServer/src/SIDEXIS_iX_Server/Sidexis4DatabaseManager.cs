@@ -314,7 +314,7 @@ namespace SIDEXIS_iX_Server
                         ExecuteLegacy<List<SIDEXIS_iX_Server.Sidexis_4.MediaInfo>>(restRequest);
                 }
 
-                if (requestPageIndex == 0)
+                if (requestPageIndex == 0 || !imagesMaxItemsDictionary.ContainsKey(patientID))
                     imagesMaxItemsDictionary[patientID] = _medias.Count.ToString();
 
                 data = new XElement("IMAGES");
@@ -483,6 +483,7 @@ namespace SIDEXIS_iX_Server
                 Image image = Image.FromStream(stream);
                 MemoryStream result1 = new MemoryStream();
                 image.Save(result1, ImageFormat.Jpeg);
+                image.Dispose();
                 result1.Seek(0, SeekOrigin.Begin);
                 return result1;
             }
@@ -569,7 +570,7 @@ namespace SIDEXIS_iX_Server
                 _Reporter.Diagnose($"[PutImageToPatient] Patient: {patientID}");
 
                 // lock bitmap
-                var bmp = new Bitmap(file);
+                using var bmp = new Bitmap(file);
                 Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
                 BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 int width = bmp.Width;
@@ -720,7 +721,7 @@ namespace SIDEXIS_iX_Server
                 _Reporter.Diagnose($"[PutImageToPatientlegacy] Patient: {patientID}");
 
                 // lock bitmap
-                var bmp = new Bitmap(file);
+                using var bmp = new Bitmap(file);
                 Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
                 BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 int width = bmp.Width;
@@ -1046,6 +1047,7 @@ namespace SIDEXIS_iX_Server
                 ms.Save(outfile, ImageFormat.Jpeg);
                 outfile.Seek(0, SeekOrigin.Begin);
                 file.Dispose();
+                ms.Dispose();
 
                 return PutImageToPatient(user, patientID, outfile); 
             }
@@ -1064,12 +1066,13 @@ namespace SIDEXIS_iX_Server
             }
 
             // lock bitmap
-            var bmp = new Bitmap(file);
+            using var bmp = new Bitmap(file);
             Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
             BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             int width = bmp.Width;
             int height = bmp.Height;
             int stride = bmpData.Stride;
+            bmp.UnlockBits(bmpData);
 
             // Create acquisition info
             var acqInfo = new Sidexis_4.GeneralAcquisitionInfo();

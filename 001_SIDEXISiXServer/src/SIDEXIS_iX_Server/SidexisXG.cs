@@ -92,12 +92,7 @@ namespace SIDEXIS_iX_Server
                         String suffix = key.Replace("OffManName", "");
                         if (suffix.Length == 0)
                         {
-                            if (idx == 1)
-                            {
-                                idx = 0;
-                            }
-                            else
-                                idx = idx - 1;
+                            idx = 0; // the bare key goes with ToStation1
                         }
                         else
                             idx = Int32.Parse(suffix) - 1; // zero based

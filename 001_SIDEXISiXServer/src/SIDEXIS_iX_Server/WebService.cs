@@ -36,8 +36,7 @@ namespace SIDEXIS_iX_Server
 
         public bool Start(string strIPPort)
         {
-            RobustOpenandCloseWeb(strIPPort);
-            return true;
+            return RobustOpenandCloseWeb(strIPPort);
         }
 
         public bool Stop()

@@ -28,7 +28,9 @@ namespace SIDEXIS_iX_Server.Helper
 					result.Add(image);
 				}
 
-				return CombineImages(result);
+				var combined = CombineImages(result);
+				result.ForEach(image => image.Dispose());
+				return combined;
 			}
 		}
 
@@ -48,7 +50,9 @@ namespace SIDEXIS_iX_Server.Helper
 					result.Add(image);
 				}
 
-				return CombineImages(result);
+				var combined = CombineImages(result);
+				result.ForEach(image => image.Dispose());
+				return combined;
 			}
 		}
 

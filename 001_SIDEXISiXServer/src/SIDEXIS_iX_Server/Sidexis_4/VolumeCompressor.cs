@@ -258,7 +258,7 @@ namespace SIDEXIS_iX_Server.Sidexis_4
                 if (string.IsNullOrEmpty(header)) return false;
                 // first extract DimSize String 
                 //DimSize = 512 458 91
-                string dimensionData = header.Substring(header.IndexOf("DimSize =") + 9, 12);
+                string dimensionData = header.Substring(header.IndexOf("DimSize =") + 9).Split('\n')[0];
                 string[] dimensions = Regex.Split(dimensionData, @"\D+");
                 int max = 0;
                 int n;
@@ -341,6 +341,8 @@ namespace SIDEXIS_iX_Server.Sidexis_4
             {
                 using (Process process = Process.Start(processStartInfo))
                 {
+                    // The output is read to the end, so that a full pipe cannot block the tool.
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                 }
                 // move processed data
@@ -418,6 +420,8 @@ namespace SIDEXIS_iX_Server.Sidexis_4
             {
                 using (Process process = Process.Start(processStartInfo))
                 {
+                    // The output is read to the end, so that a full pipe cannot block the tool.
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                 }
 

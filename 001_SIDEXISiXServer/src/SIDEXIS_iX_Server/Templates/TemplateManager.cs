@@ -127,7 +127,7 @@ namespace SIDEXIS_iX_Server.Templates
                     File.Delete(filepath);
                 }
 
-                using (var fs = File.Create(filepath, filedata.Length))
+                using (var fs = File.Create(filepath))
                 {
                     fs.Write(filedata, 0, filedata.Length);
                     fs.Close();
