@@ -20,20 +20,20 @@ namespace SetupUtil
 				case "BONJOUR":
 					return SetBonjourPowermanagement();
 				case "INSTALLRESTSSL" when args.Length > 1:
-					PrepareRestServicePrerequisistes(args[1]);
+					PrepareRestServicePrerequisites(args[1]);
 					return 0;
 				case "REMOVEREST" when args.Length > 1:
 					RemoveRestService(args[1]);
 					return 0;
 				case "TEST" when args.Length > 1:
-					PrepareRestServicePrerequisistes(args[1]);
+					PrepareRestServicePrerequisites(args[1]);
 					return 0;
 
 			}
 			return -1;
 		}
 
-		public static void  PrepareRestServicePrerequisistes(string ipPort)
+		public static void  PrepareRestServicePrerequisites(string ipPort)
 		{
 			
 			if (!SidexisiXCertificateAlreadyExistsInLocalMy()) 

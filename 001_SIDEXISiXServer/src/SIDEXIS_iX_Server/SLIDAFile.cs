@@ -128,7 +128,7 @@ namespace SIDEXIS_iX_Server
       size += 1 + data.DateOfBirth.Length;
       size += 1 + data.ExtCardIndex.Length;
       size += 1 + data.Sex.Length;
-      size += 1 + data.Pregnacy.Length;
+      size += 1 + data.Pregnancy.Length;
       size += 1 + strImageType.Length;
       size += 1 + data.Reason.Length;
       size += 1 + strComputer.Length;
@@ -152,7 +152,7 @@ namespace SIDEXIS_iX_Server
       w.Write((byte)0);
       w.Write(data.Sex.ToCharArray());
       w.Write((byte)0);
-      w.Write(data.Pregnacy.ToCharArray());
+      w.Write(data.Pregnancy.ToCharArray());
       w.Write((byte)0);
       w.Write(strImageType.ToCharArray());
       w.Write((byte)0);

@@ -45,7 +45,7 @@ namespace SIDEXIS_iX_Server
         
         string sidexisVersion;
         double _sidexisVersion;
-        SIDEXIS_iX_Server.Sidexis_4.VolumeCompressor _volumeCmpressor;
+        SIDEXIS_iX_Server.Sidexis_4.VolumeCompressor _volumeCompressor;
         bool _useSecureConnection = false;
 
 
@@ -133,9 +133,9 @@ namespace SIDEXIS_iX_Server
 
             _IsSimulationMode = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings.Get("Simulation"));
 
-            _volumeCmpressor = new SIDEXIS_iX_Server.Sidexis_4.VolumeCompressor(_Reporter);
-            _volumeCmpressor.Init();
-            _volumeCmpressor.ClearCache();
+            _volumeCompressor = new SIDEXIS_iX_Server.Sidexis_4.VolumeCompressor(_Reporter);
+            _volumeCompressor.Init();
+            _volumeCompressor.ClearCache();
 
             return true;
         }
@@ -340,7 +340,7 @@ namespace SIDEXIS_iX_Server
 
                     requestImageCount--;
                     XElement image = new XElement("IMAGE");
-                    if (_media.Descriptor != null && !IsSupprtedMediaType(_media.Descriptor.LogicalName))
+                    if (_media.Descriptor != null && !IsSupportedMediaType(_media.Descriptor.LogicalName))
                     {
                         ++decreasedMaxitemsCounter;
                         continue;
@@ -840,35 +840,35 @@ namespace SIDEXIS_iX_Server
             if (!SplitImageID(imageId, ref id, ref hash))
                 return null;
 
-            if (_volumeCmpressor.IsVolumeCompressed(id))
+            if (_volumeCompressor.IsVolumeCompressed(id))
             {
-                if (_volumeCmpressor.IsSubsamplingRequired(clientData, id))
+                if (_volumeCompressor.IsSubsamplingRequired(clientData, id))
                 {
-                    if (_volumeCmpressor.IsSubsampledVolumeCompressed(id))
+                    if (_volumeCompressor.IsSubsampledVolumeCompressed(id))
                     {
                         _Reporter.Diagnose("[GetVolumeData]: retieve subsampled cached data");
-                        return _volumeCmpressor.GetSubsampledVolumeHeader(id);
+                        return _volumeCompressor.GetSubsampledVolumeHeader(id);
                     }
                 }
                 else
                 {
                     _Reporter.Diagnose("[GetVolumeHeader]: retrieve cached data.");
-                    return _volumeCmpressor.GetVolumeHeader(id);
+                    return _volumeCompressor.GetVolumeHeader(id);
                 }
             }
 
             string request = string.Format("media/{0}/header", id);
-            SIDEXIS_iX_Server.Sidexis_4.VolumeHeader _volmeHeader;
+            SIDEXIS_iX_Server.Sidexis_4.VolumeHeader volumeHeader;
             try
             {
                 RestRequest restRequest = new RestRequest(request, RestSharp.Method.GET);
                 if (_useSecureConnection)
                 {
-                    _volmeHeader = ExecuteV4<SIDEXIS_iX_Server.Sidexis_4.VolumeHeader>(restRequest);
+                    volumeHeader = ExecuteV4<SIDEXIS_iX_Server.Sidexis_4.VolumeHeader>(restRequest);
                 }
                 else
                 {
-                    _volmeHeader = ExecuteV3<SIDEXIS_iX_Server.Sidexis_4.VolumeHeader>(restRequest);
+                    volumeHeader = ExecuteV3<SIDEXIS_iX_Server.Sidexis_4.VolumeHeader>(restRequest);
                 }
             }
             catch (Exception e)
@@ -890,8 +890,8 @@ namespace SIDEXIS_iX_Server
             sb.AppendLine("AnatomicalOrientation = RAI");
             sb.AppendLine("ElementSpacing = 0.16 0.16 0.16");
             sb.AppendLine("ElementSize = 0.16 0.16 0.16");
-            sb.AppendFormat("DimSize = {0} {1} {2}\n", _volmeHeader.VoxelCountX, _volmeHeader.VoxelCountY, _volmeHeader.VoxelCountZ);
-            if (_volmeHeader.BitsPerVoxel == 8)
+            sb.AppendFormat("DimSize = {0} {1} {2}\n", volumeHeader.VoxelCountX, volumeHeader.VoxelCountY, volumeHeader.VoxelCountZ);
+            if (volumeHeader.BitsPerVoxel == 8)
             {
                 sb.AppendLine("ElementType = MET_UCHAR");
             }
@@ -903,25 +903,25 @@ namespace SIDEXIS_iX_Server
 
             string mhdHeader = "";
             // save mhd header
-            if (_volumeCmpressor.IsSubsamplingRequired(clientData, _volmeHeader))
+            if (_volumeCompressor.IsSubsamplingRequired(clientData, volumeHeader))
             {
-                if (_volumeCmpressor.IsSubsampledVolumeCompressed(id))
+                if (_volumeCompressor.IsSubsampledVolumeCompressed(id))
                 {
                     _Reporter.Diagnose("[GetVolumeHeader]: retrieve cached subsampled data.");
-                    return _volumeCmpressor.GetSubsampledVolumeHeader(id);
+                    return _volumeCompressor.GetSubsampledVolumeHeader(id);
                 }
                 else
                 {
-                    _volumeCmpressor.SaveVolumeHeader(id, sb.ToString(), true);
-                    var samplingValue = _volumeCmpressor.GetSubsamplingFactor(_volmeHeader);
+                    _volumeCompressor.SaveVolumeHeader(id, sb.ToString(), true);
+                    var samplingValue = _volumeCompressor.GetSubsamplingFactor(volumeHeader);
                     CreateSubsampledVolumeData(user, patientID, imageId, clientData, samplingValue);
-                    mhdHeader = _volumeCmpressor.GetSubsampledVolumeHeader(id);
+                    mhdHeader = _volumeCompressor.GetSubsampledVolumeHeader(id);
                 }
             }
             else
             {
-                _volumeCmpressor.SaveVolumeHeader(id, sb.ToString(), false);
-                mhdHeader = _volumeCmpressor.UpdateMhdHeaderString(sb.ToString());
+                _volumeCompressor.SaveVolumeHeader(id, sb.ToString(), false);
+                mhdHeader = _volumeCompressor.UpdateMhdHeaderString(sb.ToString());
             }
 
             _Reporter.Diagnose("[GetVolumeHeader]: data" + mhdHeader);
@@ -938,7 +938,7 @@ namespace SIDEXIS_iX_Server
                 if (!SplitImageID(imageId, ref id, ref hash))
                     return false;
 
-                if (_volumeCmpressor.IsSubsampledVolumeCompressed(id))
+                if (_volumeCompressor.IsSubsampledVolumeCompressed(id))
                 {
                     _Reporter.Diagnose("[CreateSubsampledVolumeData]: retieve subsampled cached data");
                     return true;
@@ -965,8 +965,8 @@ namespace SIDEXIS_iX_Server
                 _Reporter.Diagnose("[CreateSubsampledVolumeData]: ...finished. Start subsampling...");
 
                 // save to local cache
-                _volumeCmpressor.SaveRawVolume(id, stream, true);
-                _volumeCmpressor.SubsampleVolume(id,SamplingValue);
+                _volumeCompressor.SaveRawVolume(id, stream, true);
+                _volumeCompressor.SubsampleVolume(id,SamplingValue);
 
                 _Reporter.Diagnose("[CreateSubsampledVolumeData]: ...finished");
 
@@ -989,15 +989,15 @@ namespace SIDEXIS_iX_Server
                 if (!SplitImageID(imageId, ref id, ref hash))
                     return null;
 
-                if (_volumeCmpressor.IsSubsamplingRequired(clientData, id) && _volumeCmpressor.IsSubsampledVolumeCompressed(id))
+                if (_volumeCompressor.IsSubsamplingRequired(clientData, id) && _volumeCompressor.IsSubsampledVolumeCompressed(id))
                 {
                     _Reporter.Diagnose("[GetVolumeData]: retieve subsampled cached data");
-                    return _volumeCmpressor.GetSubsampledVolume(id);
+                    return _volumeCompressor.GetSubsampledVolume(id);
                 }
-                if (_volumeCmpressor.IsVolumeCompressed(id))
+                if (_volumeCompressor.IsVolumeCompressed(id))
                 {
                     _Reporter.Diagnose("[GetVolumeData]: retieve cached data");
-                    return _volumeCmpressor.GetVolume(id);
+                    return _volumeCompressor.GetVolume(id);
                 }
                 _Reporter.Diagnose("[GetVolumeData]: retrieve from Sidexis...");
                 RestRequest restRequest = new RestRequest(string.Format("patient/{0}/media/{1}?format=genericVolume", patientID, imageId), RestSharp.Method.GET);
@@ -1020,9 +1020,9 @@ namespace SIDEXIS_iX_Server
                 _Reporter.Diagnose("[GetVolumeData]: ...finished. Start compression...");
 
                 // save to local cache
-                _volumeCmpressor.SaveRawVolume(id, stream, false);
+                _volumeCompressor.SaveRawVolume(id, stream, false);
                 // compress volume
-                Stream outStream = _volumeCmpressor.CompressVolume(id,false);
+                Stream outStream = _volumeCompressor.CompressVolume(id,false);
 
                 _Reporter.Diagnose("[GetVolumeData]: ...finished");
 
@@ -1281,7 +1281,7 @@ namespace SIDEXIS_iX_Server
             authenticator.Authenticate(_clientV4, request);
         }
 
-        private bool IsSupprtedMediaType(string LogicalName)
+        private bool IsSupportedMediaType(string LogicalName)
         {
             if (string.IsNullOrEmpty(LogicalName))
             {

@@ -23,7 +23,7 @@ namespace SIDEXIS_iX_Server
         public string Sex;
 
         [DataMember(Name = "PREGNACY", Order = 6)]
-        public string Pregnacy;
+        public string Pregnancy;
 
         [DataMember(Name = "ORDERNO", Order = 7)]
         public string OrderNo;
