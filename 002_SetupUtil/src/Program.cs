@@ -174,9 +174,9 @@ namespace SetupUtil
 			using Process process = Process.Start(processStartInfo);
 			// Output is read to the end before WaitForExit so a full pipe buffer cannot block the
 			// child while this process waits for it.
-			string myAnswer = process.StandardOutput.ReadToEnd();
+			string output = process.StandardOutput.ReadToEnd();
 			process.WaitForExit();
-			Trace.WriteLine(executableFileName + " " + parameter + "\r\n" + myAnswer + "\r\n");
+			Trace.WriteLine(executableFileName + " " + parameter + "\r\n" + output + "\r\n");
 		}
 
 		private static string CreateUserString(SecurityIdentifier userSID)

@@ -30,14 +30,14 @@ namespace SIDEXIS_iX_Server
             }
             value = value.Split(' ')[1];
 
-            string str2 = Encoding.UTF8.GetString(Convert.FromBase64String(value));
-            string[] strArray = new string[2];
-            strArray = str2.Split(new[] { ':' }, 2);
+            string credentials = Encoding.UTF8.GetString(Convert.FromBase64String(value));
+            string[] credentialParts = new string[2];
+            credentialParts = credentials.Split(new[] { ':' }, 2);
 
             if (username == null || password == null)
             {
-                strName = strArray[0];
-                strPass = strArray[1];
+                strName = credentialParts[0];
+                strPass = credentialParts[1];
             }
             else
             {

@@ -66,10 +66,10 @@ namespace SIDEXIS_iX_Server
             XmlNode root = docXML.AppendChild(files);
             AddAttribute("folder", strRelPath, root);
 
-            DirectoryInfo extraDir = new DirectoryInfo(strAbsFolder);
-            if (extraDir.Exists)
+            DirectoryInfo dirInfo = new DirectoryInfo(strAbsFolder);
+            if (dirInfo.Exists)
             {
-                DirectoryInfo[] subDirs = extraDir.GetDirectories();
+                DirectoryInfo[] subDirs = dirInfo.GetDirectories();
                 foreach (DirectoryInfo subDir in subDirs)
                 {
                     node = AddElement("FILE", "", root);
@@ -78,8 +78,8 @@ namespace SIDEXIS_iX_Server
                     SetElement("Name", subDir.Name, node);
                 }
 
-                FileInfo[] files2 = extraDir.GetFiles();
-                foreach (FileInfo file in files2)
+                FileInfo[] fileInfos = dirInfo.GetFiles();
+                foreach (FileInfo file in fileInfos)
                 {
                     string strExtension = file.Extension.ToUpper();
                     if (strExtension.CompareTo(".JPG") == 0 || strExtension.CompareTo(".TIF") == 0 || strExtension.CompareTo(".TIFF") == 0)
@@ -99,29 +99,29 @@ namespace SIDEXIS_iX_Server
 
         public Stream GetServerFile(string strRelPathFilename)
         {
-            string strAbsFolder = GetAbsolutePath(strRelPathFilename);
-            _Reporter.Diagnose("get serverfile=" + strAbsFolder);
-            if(strAbsFolder == null || File.Exists(strAbsFolder) == false)
+            string strAbsPath = GetAbsolutePath(strRelPathFilename);
+            _Reporter.Diagnose("get serverfile=" + strAbsPath);
+            if(strAbsPath == null || File.Exists(strAbsPath) == false)
             {
-                _Reporter.Warning("File not found:" + strAbsFolder);
+                _Reporter.Warning("File not found:" + strAbsPath);
                 return null;
             }
 
-            return File.OpenRead(strAbsFolder);
+            return File.OpenRead(strAbsPath);
         }
 
         public Stream GetServerFileThumbnail(string strRelPathFilename, int nWidth, int nHeight)
         {
             FileStream fileStream = null;
-            string strAbsFolder = GetAbsolutePath(strRelPathFilename);
-            _Reporter.Diagnose("get serverfile thumbnail=" + strAbsFolder);
-            if (strAbsFolder == null || File.Exists(strAbsFolder) == false)
+            string strAbsPath = GetAbsolutePath(strRelPathFilename);
+            _Reporter.Diagnose("get serverfile thumbnail=" + strAbsPath);
+            if (strAbsPath == null || File.Exists(strAbsPath) == false)
             {
-                _Reporter.Warning("File not found:" + strAbsFolder);
+                _Reporter.Warning("File not found:" + strAbsPath);
                 return null;
             }
 
-            KalikoImage kimg = new KalikoImage(strAbsFolder);
+            KalikoImage kimg = new KalikoImage(strAbsPath);
             KalikoImage kimgThumb = kimg.GetThumbnailImage(nWidth, nHeight, ThumbnailMethod.Fit); 
             kimg.Dispose();
             kimgThumb.ApplyFilter(new UnsharpMaskFilter(1.4, 0.82));
@@ -131,7 +131,7 @@ namespace SIDEXIS_iX_Server
                 Directory.CreateDirectory(strDirTemp);
             }
 
-            string strFilename = IOPath.GetFileName(strAbsFolder);
+            string strFilename = IOPath.GetFileName(strAbsPath);
             string strNewFilename = IOPath.Combine(strDirTemp, strFilename);
 
             fileStream = File.Create(strNewFilename);

@@ -198,12 +198,12 @@ namespace SIDEXIS_iX_Server
             // Partners are matched by exact PartnerName. An existing entry is replaced instead of
             // duplicated, so calling again with the same name updates its mailbox. Only the first
             // match is replaced.
-            var cnt = orderProductionConfigurationItems.Elements("OrderProductionConfigurationItem").
+            var matchingItems = orderProductionConfigurationItems.Elements("OrderProductionConfigurationItem").
                                                         Where(el => (string) el.Element("PartnerName") == strName);
 
-            if (cnt.Any())
+            if (matchingItems.Any())
             {
-                cnt.First().ReplaceWith(newOrderProductionConfigurationItem);
+                matchingItems.First().ReplaceWith(newOrderProductionConfigurationItem);
             }
             else
             {
@@ -237,14 +237,14 @@ namespace SIDEXIS_iX_Server
             var orderProductionXmlFile = XElement.Load(configFile);
             var orderProductionConfigurationItems = orderProductionXmlFile.Element("OrderProductionConfigurationItems");
 
-            var cnt = orderProductionConfigurationItems.Elements("OrderProductionConfigurationItem").
+            var matchingItems = orderProductionConfigurationItems.Elements("OrderProductionConfigurationItem").
                                                         Where(el => (string) el.Element("PartnerName") == strName);
             
             // Only the first entry with that name is removed. The file is rewritten only when an
             // entry was actually removed.
-            if (cnt.Any())
+            if (matchingItems.Any())
             {
-                cnt.First().Remove();
+                matchingItems.First().Remove();
                 orderProductionXmlFile.Save(configFile);
             }
         }

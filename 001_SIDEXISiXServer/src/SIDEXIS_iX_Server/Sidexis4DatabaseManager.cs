@@ -324,7 +324,7 @@ namespace SIDEXIS_iX_Server
 
                 int decreasedMaxitemsCounter = 0;
 
-                long count1 = Convert.ToInt64(imagesMaxItemsDictionary[patientID]);
+                long maxItems = Convert.ToInt64(imagesMaxItemsDictionary[patientID]);
 
                 data.SetAttributeValue("maxitems", imagesMaxItemsDictionary[patientID]);
                 foreach (SIDEXIS_iX_Server.Sidexis_4.MediaInfo _media in _medias)
@@ -387,17 +387,17 @@ namespace SIDEXIS_iX_Server
                         foreach (var finding in _media.Findings)
                         {
                             findingText.Append(finding.Description);
-                            string finding2 = " Region: ";
+                            string regionText = " Region: ";
                             if (finding.AnatomicRegions != null && finding.AnatomicRegions.Any())
                             {
                                 foreach (var region in finding.AnatomicRegions)
                                 {
-                                    finding2 = finding2 + region + ",";
+                                    regionText = regionText + region + ",";
                                 }
                             }
-                            if (finding2.Length > 9)
+                            if (regionText.Length > 9)
                             {
-                                findingText.Append(finding2);
+                                findingText.Append(regionText);
                             }
                         }
                         image.SetAttributeValue("Diagnosis", findingText.ToString());
@@ -406,8 +406,8 @@ namespace SIDEXIS_iX_Server
                     data.Add(image);
                 }
 
-                count1 = count1 - decreasedMaxitemsCounter;
-                data.SetAttributeValue("maxitems", count1);
+                maxItems = maxItems - decreasedMaxitemsCounter;
+                data.SetAttributeValue("maxitems", maxItems);
 
                 _Reporter.Diagnose(string.Format("XGDB IMAGES start={0} count={1} max={2}", start, count, imagesMaxItemsDictionary[patientID]));
                 return HttpStatusCode.OK;
@@ -481,11 +481,11 @@ namespace SIDEXIS_iX_Server
                     return stream;
                 }
                 Image image = Image.FromStream(stream);
-                MemoryStream result1 = new MemoryStream();
-                image.Save(result1, ImageFormat.Jpeg);
+                MemoryStream jpegStream = new MemoryStream();
+                image.Save(jpegStream, ImageFormat.Jpeg);
                 image.Dispose();
-                result1.Seek(0, SeekOrigin.Begin);
-                return result1;
+                jpegStream.Seek(0, SeekOrigin.Begin);
+                return jpegStream;
             }
             catch (Exception e)
             {
@@ -1040,14 +1040,14 @@ namespace SIDEXIS_iX_Server
             try
             {
                 double sidexisVersionValue = Convert.ToDouble(sidexisVersion, CultureInfo.InvariantCulture);
-                var ms = SIDEXIS_iX_Server.Helper.Helper.ConvertPdfium(file);
+                var bitmap = SIDEXIS_iX_Server.Helper.Helper.ConvertPdfium(file);
 
                 // save image as jpg
                 MemoryStream outfile = new MemoryStream();
-                ms.Save(outfile, ImageFormat.Jpeg);
+                bitmap.Save(outfile, ImageFormat.Jpeg);
                 outfile.Seek(0, SeekOrigin.Begin);
                 file.Dispose();
-                ms.Dispose();
+                bitmap.Dispose();
 
                 return PutImageToPatient(user, patientID, outfile); 
             }

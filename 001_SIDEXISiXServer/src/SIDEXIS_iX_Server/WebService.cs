@@ -104,18 +104,18 @@ namespace SIDEXIS_iX_Server
             _sh.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new RESTUsernamePasswordValidator();
             _sh.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = System.ServiceModel.Security.UserNamePasswordValidationMode.Custom;
 
-            ServiceDebugBehavior stp = null;
+            ServiceDebugBehavior debugBehavior = null;
 
             // retrieve service debug
-            stp = _sh.Description.Behaviors.Find<ServiceDebugBehavior>();
-            if (stp == null)
+            debugBehavior = _sh.Description.Behaviors.Find<ServiceDebugBehavior>();
+            if (debugBehavior == null)
             {
-                stp = new ServiceDebugBehavior();
-                _sh.Description.Behaviors.Add(stp);
+                debugBehavior = new ServiceDebugBehavior();
+                _sh.Description.Behaviors.Add(debugBehavior);
             }
 
             // force using of exceptions on serveror client side
-            stp.IncludeExceptionDetailInFaults = true;
+            debugBehavior.IncludeExceptionDetailInFaults = true;
 
             // #############################
             // Event Handler and Open

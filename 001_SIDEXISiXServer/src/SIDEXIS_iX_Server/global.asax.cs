@@ -27,7 +27,7 @@ namespace SIDEXIS_iX_Server
         /// </summary>
         [OperationContract()]
         [WebGet(UriTemplate = @"/")]
-        public string TheMethod()
+        public string GetIdentity()
         {
             return "This is a SIDEXIS iX server.";
         }
@@ -208,9 +208,9 @@ namespace SIDEXIS_iX_Server
 
         public System.Xml.Linq.XElement GetDBPatientsFiltered(string user, string start, string count, string criteria, string sort, string value)
         {
-            ISidexisDatabaseManager serializer = MainForm._SidexisDBMan;
+            ISidexisDatabaseManager dbManager = MainForm._SidexisDBMan;
             System.Xml.Linq.XElement ret = new System.Xml.Linq.XElement("Patients");
-            System.Net.HttpStatusCode status = serializer.GetPatients(user, System.Convert.ToInt32(start), System.Convert.ToInt32(count), value, criteria, System.Convert.ToInt32(sort), ref ret);
+            System.Net.HttpStatusCode status = dbManager.GetPatients(user, System.Convert.ToInt32(start), System.Convert.ToInt32(count), value, criteria, System.Convert.ToInt32(sort), ref ret);
             if (status != HttpStatusCode.OK) System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.StatusCode = status;
             return ret;
         }
@@ -334,15 +334,15 @@ namespace SIDEXIS_iX_Server
                     string thisFileExtension = System.IO.Path.GetExtension(System.Web.HttpUtility.UrlDecode(fileName)).ToUpper().Replace('.', ' ').Trim();  //JPG or PDF
 
                     System.IO.MemoryStream fs = new System.IO.MemoryStream(multi.FileContents);
-                    ISidexisDatabaseManager _manager = MainForm._SidexisDBMan;
+                    ISidexisDatabaseManager dbManager = MainForm._SidexisDBMan;
                     HttpStatusCode status = HttpStatusCode.BadRequest;
                     switch (thisFileExtension)
                     {
                         case "JPG":
-                            status = _manager.PutImageToPatient("user", patid, fs);
+                            status = dbManager.PutImageToPatient("user", patid, fs);
                             break;
                         case "PDF":
-                            status = _manager.PutDocumentToPatient("user", patid, fs);
+                            status = dbManager.PutDocumentToPatient("user", patid, fs);
                             break;
                     }
                     System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.StatusCode = status;

@@ -455,13 +455,13 @@ namespace SIDEXIS_iX_Server.Sidexis_4
             if (!File.Exists(rawFileName)) return "missing rawfile!";
             if (!File.Exists(compressedFileName)) return "missing compressed file!";
 
-            FileInfo fif = new FileInfo(rawFileName);
-            FileInfo fic = new FileInfo(compressedFileName);
+            FileInfo rawFileInfo = new FileInfo(rawFileName);
+            FileInfo compressedFileInfo = new FileInfo(compressedFileName);
 
             // Compressed size over raw size, e.g. 10 MB into 2 MB gives 0.2.
-            float compressionRatio = (float)fic.Length / (float)fif.Length;
+            float compressionRatio = (float)compressedFileInfo.Length / (float)rawFileInfo.Length;
 
-            return string.Format("raw {0} kB, compressed {1} kB, ratio: {2}", fif.Length / 1024, fic.Length / 1024, compressionRatio);
+            return string.Format("raw {0} kB, compressed {1} kB, ratio: {2}", rawFileInfo.Length / 1024, compressedFileInfo.Length / 1024, compressionRatio);
         }
 
 

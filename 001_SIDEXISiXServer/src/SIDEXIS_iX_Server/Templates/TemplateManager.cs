@@ -94,15 +94,15 @@ namespace SIDEXIS_iX_Server.Templates
         {
             try
             {
-                string fileName = ResolveTemplateFile(filename);
+                string filepath = ResolveTemplateFile(filename);
                 _Reporter.Diagnose("Get template " + filename);
-                if (!File.Exists(fileName))
+                if (!File.Exists(filepath))
                 {
-                    _Reporter.Warning("File not found:" + fileName);
+                    _Reporter.Warning("File not found:" + filepath);
                     return null;
                 }
 
-                Stream fs = File.OpenRead(fileName);
+                Stream fs = File.OpenRead(filepath);
                 return fs;
             }
             catch (Exception ex)
@@ -185,11 +185,11 @@ namespace SIDEXIS_iX_Server.Templates
         /// </summary>
         private static XmlNode AddElement(string tagName, string textContent, XmlNode parent)
         {
-            XmlNode xmlNodeLocal = parent.OwnerDocument.CreateElement(tagName);
-            parent.AppendChild(xmlNodeLocal);
+            XmlNode node = parent.OwnerDocument.CreateElement(tagName);
+            parent.AppendChild(node);
             if (textContent != null)
-                xmlNodeLocal.InnerText = textContent;
-            return xmlNodeLocal;
+                node.InnerText = textContent;
+            return node;
         }
 
         /// <summary>
@@ -207,10 +207,10 @@ namespace SIDEXIS_iX_Server.Templates
 
         private static XmlNode AddAttribute(string attributeName, string textContent, XmlNode parent)
         {
-            XmlAttribute xmlAttributeLocal = parent.OwnerDocument.CreateAttribute(attributeName);
-            xmlAttributeLocal.Value = textContent;
-            parent.Attributes.Append(xmlAttributeLocal);
-            return xmlAttributeLocal;
+            XmlAttribute attribute = parent.OwnerDocument.CreateAttribute(attributeName);
+            attribute.Value = textContent;
+            parent.Attributes.Append(attribute);
+            return attribute;
         }
 
     }
