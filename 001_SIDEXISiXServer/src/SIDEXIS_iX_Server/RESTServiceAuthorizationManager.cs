@@ -31,8 +31,7 @@ namespace SIDEXIS_iX_Server
             value = value.Split(' ')[1];
 
             string credentials = Encoding.UTF8.GetString(Convert.FromBase64String(value));
-            string[] credentialParts = new string[2];
-            credentialParts = credentials.Split(new[] { ':' }, 2);
+            string[] credentialParts = credentials.Split(new[] { ':' }, 2);
 
             if (username == null || password == null)
             {

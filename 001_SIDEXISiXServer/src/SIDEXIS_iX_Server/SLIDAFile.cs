@@ -117,8 +117,7 @@ namespace SIDEXIS_iX_Server
       w.Write((byte)10);
 
       string strImageType = data.ImageType;
-      int x = strImageType.Length;
-      if (x!=4) {
+      if (strImageType.Length!=4) {
         strImageType="  "+strImageType.Trim();
       }
       size = 4;
@@ -342,12 +341,11 @@ namespace SIDEXIS_iX_Server
       // Token-Daten dekodieren
       string s = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage).GetString(token.rgToken);
       string[] StringTokens = s.Split('\0');
-      XmlNode xmlNode=null;;
+      XmlNode xmlNode=null;
       string xpathString="";
       if (strFilter.CompareTo("*") == 0)
       {
          XmlNode xmlParent=xmlDoc.SelectSingleNode("/PATIENTS");
-         string doc = xmlDoc.OuterXml;
          xpathString="/PATIENTS/PATIENT/NAME[text() = " + XPathLiteral(StringTokens[1]) + "]";
          // the parent of the NAME element is the patient, if available
          xmlNode=xmlDoc.SelectSingleNode(xpathString)?.ParentNode;
@@ -412,7 +410,6 @@ namespace SIDEXIS_iX_Server
          newNode=xmlDoc.CreateElement("CURRENT");
          newNode.InnerText=StringTokens[14];
          xmlNode.AppendChild(newNode);
-         string ss = xmlDoc.OuterXml;
       }
       return true;
     }
@@ -471,7 +468,6 @@ namespace SIDEXIS_iX_Server
       }
       else
       {
-         string doc = xmlDoc.OuterXml;
          XmlNode parentnode=xmlNode.ParentNode;
          // Check for existant IMAGES Element, else create a new one
          xmlNode=parentnode.SelectSingleNode("IMAGES");
@@ -516,7 +512,6 @@ namespace SIDEXIS_iX_Server
       newNode=xmlDoc.CreateElement("CURRENT");
       newNode.InnerText=StringTokens[17];
       xmlNode.AppendChild(newNode);
-      string doc2 = xmlDoc.OuterXml;
       return true;
     }
 
@@ -696,7 +691,6 @@ namespace SIDEXIS_iX_Server
         xmlPatNode=xmlPatNode.ParentNode;
         SetElement("PERMANENTDENTIST", StringTokens[8], xmlPatNode);
       }
-      doc = xmlDoc.OuterXml;
       return true;
     }
 

@@ -62,11 +62,9 @@ namespace SIDEXIS_iX_Server
 
         public bool Init()
         {
-            bool fSuccess = true;
-
             _Sidexis.Init();
 
-            return fSuccess;
+            return true;
         }
 
         public void Exit()
@@ -282,8 +280,7 @@ namespace SIDEXIS_iX_Server
         /// <returns></returns>
         private XmlReader ReadSimulationFile(string strFilename)
         {
-            string strPathname;
-            strPathname = Path.Combine(m_strSimulationFolder, strFilename);
+            string strPathname = Path.Combine(m_strSimulationFolder, strFilename);
 
             if (!File.Exists(strPathname))
             {

@@ -58,8 +58,7 @@ namespace SIDEXIS_iX_Server
             if (strAbsFolder == null)
                 return null;
             XmlDocument docXML = new XmlDocument();
-            XmlDeclaration xmldecl;
-            xmldecl = docXML.CreateXmlDeclaration("1.0", "utf-8", null);
+            XmlDeclaration xmldecl = docXML.CreateXmlDeclaration("1.0", "utf-8", null);
 
             XmlElement files = docXML.CreateElement("FILES");
             docXML.InsertBefore(xmldecl, docXML.DocumentElement);
@@ -219,10 +218,10 @@ namespace SIDEXIS_iX_Server
         private static XmlNode AddAttribute(string attributeName, string textContent, XmlNode parent)
         {
 
-                XmlNode node = parent.OwnerDocument.CreateAttribute(attributeName);
-                ((XmlAttribute)node).Value = textContent;
-                parent.Attributes.Append((XmlAttribute)node);
-                return node;           
+                XmlAttribute attribute = parent.OwnerDocument.CreateAttribute(attributeName);
+                attribute.Value = textContent;
+                parent.Attributes.Append(attribute);
+                return attribute;           
         }
     }
 }

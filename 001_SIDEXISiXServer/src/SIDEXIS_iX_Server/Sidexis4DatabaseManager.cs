@@ -266,9 +266,8 @@ namespace SIDEXIS_iX_Server
             }
             catch (Exception e)
             {
-                HttpStatusCode code = HttpStatusCode.BadRequest;
                 _Reporter.Exception("DB PATIENTS error", e);
-                return code;
+                return HttpStatusCode.BadRequest;
             }
         }
 
@@ -414,9 +413,8 @@ namespace SIDEXIS_iX_Server
             }
             catch (Exception e)
             {
-                HttpStatusCode code = HttpStatusCode.BadRequest;
                 _Reporter.Exception("DB PATIENTS error", e);
-                return code;
+                return HttpStatusCode.BadRequest;
             }
         }
 
@@ -527,10 +525,10 @@ namespace SIDEXIS_iX_Server
                 }
                 RestRequest restRequest = new RestRequest(request, RestSharp.Method.GET);
                 MemoryStream stream = new MemoryStream();
-                restRequest.ResponseWriter = (Action<Stream>)((responseStream) =>
+                restRequest.ResponseWriter = (responseStream) =>
                 {
                     responseStream.CopyTo(stream);
-                });
+                };
                 if (_useSecureConnection)
                 {
                     SetV4Authorization(restRequest);
@@ -580,15 +578,9 @@ namespace SIDEXIS_iX_Server
                 // Set new metadata values
                 Guid newOrderId = Guid.Empty;
 
-                string patientLogicalName = string.Empty;
-
                 /* ---------------------------------------------------------
                 * 1. Create order
                 * --------------------------------------------------------- */
-                // Create acquisition info
-                var acqInfo = new Sidexis_4.GeneralAcquisitionInfo();
-                acqInfo.AcquisitionDateTime = DateTime.Now;
-
                 // Create order info
                 var orderCreateInfo = new Sidexis_4.OrderCreateInfo();
                 orderCreateInfo.PatientId = new Guid(patientID);
@@ -727,10 +719,6 @@ namespace SIDEXIS_iX_Server
                 int width = bmp.Width;
                 int height = bmp.Height;
                 int stride = bmpData.Stride;
-
-                // Create acquisition info
-                var acqInfo = new Sidexis_4.GeneralAcquisitionInfo();
-                acqInfo.AcquisitionDateTime = DateTime.Now;
 
                 // Create raster image info
                 var rasterImageInfo = new
@@ -947,10 +935,10 @@ namespace SIDEXIS_iX_Server
                 _Reporter.Diagnose("[CreateSubsampledVolumeData]: retrieve from Sidexis...");
                 RestRequest restRequest = new RestRequest(string.Format("patient/{0}/media/{1}?format=genericVolume", patientID,imageId), RestSharp.Method.GET);
                 MemoryStream stream = new MemoryStream();
-                restRequest.ResponseWriter = (Action<Stream>)((responseStream) =>
+                restRequest.ResponseWriter = (responseStream) =>
                 {
                     responseStream.CopyTo(stream);
-                });
+                };
                 if (_useSecureConnection)
                 {
                     SetV4Authorization(restRequest);
@@ -1002,10 +990,10 @@ namespace SIDEXIS_iX_Server
                 _Reporter.Diagnose("[GetVolumeData]: retrieve from Sidexis...");
                 RestRequest restRequest = new RestRequest(string.Format("patient/{0}/media/{1}?format=genericVolume", patientID, imageId), RestSharp.Method.GET);
                 MemoryStream stream = new MemoryStream();
-                restRequest.ResponseWriter = (Action<Stream>)((responseStream) =>
+                restRequest.ResponseWriter = (responseStream) =>
                 {
                     responseStream.CopyTo(stream);
-                });
+                };
                 if (_useSecureConnection)
                 {
                     SetV4Authorization(restRequest);
@@ -1039,7 +1027,6 @@ namespace SIDEXIS_iX_Server
         {
             try
             {
-                double sidexisVersionValue = Convert.ToDouble(sidexisVersion, CultureInfo.InvariantCulture);
                 var bitmap = SIDEXIS_iX_Server.Helper.Helper.ConvertPdfium(file);
 
                 // save image as jpg
@@ -1073,10 +1060,6 @@ namespace SIDEXIS_iX_Server
             int height = bmp.Height;
             int stride = bmpData.Stride;
             bmp.UnlockBits(bmpData);
-
-            // Create acquisition info
-            var acqInfo = new Sidexis_4.GeneralAcquisitionInfo();
-            acqInfo.AcquisitionDateTime = DateTime.Now;
 
             // Create raster image info
             var rasterImageInfo = new
@@ -1180,8 +1163,7 @@ namespace SIDEXIS_iX_Server
 
         private bool IsServerAvailable()
         {
-            string request = string.Empty;
-            RestRequest restRequest = new RestRequest(request, RestSharp.Method.GET);
+            RestRequest restRequest = new RestRequest(string.Empty, RestSharp.Method.GET);
             IRestResponse response;
             if (_useSecureConnection)
             {
@@ -1198,7 +1180,6 @@ namespace SIDEXIS_iX_Server
                 
                 return false;
             }
-            string content = response.Content;
             return true;
         }
 

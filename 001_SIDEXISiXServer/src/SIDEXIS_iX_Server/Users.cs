@@ -79,7 +79,7 @@ namespace SIDEXIS_iX_Server
             {
                 m_strConfigFile = System.Configuration.ConfigurationManager.AppSettings.Get("ConfigurationFile");
 
-                IOptionsManager pOptMan = (IOptionsManager)(new OptionsManager());
+                IOptionsManager pOptMan = new OptionsManager();
                 // Get the user data path
                 string strPDataPath = pOptMan.GetOption("DBDataPath", "");
 
@@ -96,8 +96,7 @@ namespace SIDEXIS_iX_Server
                 }
 
                 // Get the Sidexis serial number
-                string strSidexisINI = pOptMan.GetOption("Sidexis.ini/Install/Reg", "");
-                m_strSidexisSerial = strSidexisINI;
+                m_strSidexisSerial = pOptMan.GetOption("Sidexis.ini/Install/Reg", "");
             }
             catch(Exception e)
             {

@@ -104,10 +104,8 @@ namespace SIDEXIS_iX_Server
             _sh.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new RESTUsernamePasswordValidator();
             _sh.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = System.ServiceModel.Security.UserNamePasswordValidationMode.Custom;
 
-            ServiceDebugBehavior debugBehavior = null;
-
             // retrieve service debug
-            debugBehavior = _sh.Description.Behaviors.Find<ServiceDebugBehavior>();
+            ServiceDebugBehavior debugBehavior = _sh.Description.Behaviors.Find<ServiceDebugBehavior>();
             if (debugBehavior == null)
             {
                 debugBehavior = new ServiceDebugBehavior();

@@ -86,9 +86,7 @@ namespace SIDEXIS_iX_Server
 
             if (stream != null)
             {
-                System.ServiceModel.Channels.Message result =
-                    System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.None, "*", stream);
-                return result;
+                return System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.None, "*", stream);
             }
             else
             {
@@ -289,8 +287,7 @@ namespace SIDEXIS_iX_Server
         public System.IO.Stream GetDBImage(string user, string patientId, string imageId, string maxwidth, string maxheight, string quality)
         {
             ISidexisDatabaseManager dbManager = MainForm._SidexisDBMan;
-            System.IO.Stream fs = null;
-            fs = dbManager.GetImage(user, patientId, imageId, System.Convert.ToInt32(maxwidth), System.Convert.ToInt32(maxheight), System.Convert.ToInt32(quality));
+            System.IO.Stream fs = dbManager.GetImage(user, patientId, imageId, System.Convert.ToInt32(maxwidth), System.Convert.ToInt32(maxheight), System.Convert.ToInt32(quality));
             System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
             if (fs == null)
             {
@@ -508,9 +505,7 @@ namespace SIDEXIS_iX_Server
 
             if (stream != null)
             {
-                System.ServiceModel.Channels.Message result =
-                    System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.None, "*", stream);
-                return result;
+                return System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.None, "*", stream);
             }
             else
             {
@@ -635,9 +630,8 @@ namespace SIDEXIS_iX_Server
         [System.ServiceModel.Web.WebGet(UriTemplate = "/Restore/{filename}")]
         public System.IO.Stream Restore(string filename)
         {
-            System.IO.Stream fs = null;
             BackupFolder bf = new BackupFolder();
-            fs = bf.Restore(filename);
+            System.IO.Stream fs = bf.Restore(filename);
             System.ServiceModel.OperationContext.Current.OperationCompleted += delegate (object sender, System.EventArgs args)
             { if (fs != null) fs.Dispose(); GC.Collect(); };
 
@@ -657,9 +651,8 @@ namespace SIDEXIS_iX_Server
         [System.ServiceModel.Web.WebGet(UriTemplate = "/Template/{filename}")]
         public System.IO.Stream GetTemplateFile(string filename)
         {
-            System.IO.Stream fs = null;
             SIDEXIS_iX_Server.Templates.TemplateManager tm = new SIDEXIS_iX_Server.Templates.TemplateManager();
-            fs = tm.Get(filename);
+            System.IO.Stream fs = tm.Get(filename);
             System.ServiceModel.OperationContext.Current.OperationCompleted += delegate (object sender, System.EventArgs args)
             { if (fs != null) fs.Dispose(); GC.Collect(); };
 
@@ -679,15 +672,12 @@ namespace SIDEXIS_iX_Server
         [System.ServiceModel.Web.WebGet(UriTemplate = "/Template")]
         public System.ServiceModel.Channels.Message GetTemplateFiles()
         {
-            System.Xml.XmlReader stream = null;
             SIDEXIS_iX_Server.Templates.TemplateManager tm = new SIDEXIS_iX_Server.Templates.TemplateManager();
-            stream = tm.GetContent();
+            System.Xml.XmlReader stream = tm.GetContent();
 
             if (stream != null)
             {
-                System.ServiceModel.Channels.Message result =
-                    System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.None, "*", stream);
-                return result;
+                return System.ServiceModel.Channels.Message.CreateMessage(System.ServiceModel.Channels.MessageVersion.None, "*", stream);
             }
             else
             {

@@ -459,7 +459,7 @@ namespace SIDEXIS_iX_Server.Sidexis_4
             FileInfo compressedFileInfo = new FileInfo(compressedFileName);
 
             // Compressed size over raw size, e.g. 10 MB into 2 MB gives 0.2.
-            float compressionRatio = (float)compressedFileInfo.Length / (float)rawFileInfo.Length;
+            float compressionRatio = (float)compressedFileInfo.Length / rawFileInfo.Length;
 
             return string.Format("raw {0} kB, compressed {1} kB, ratio: {2}", rawFileInfo.Length / 1024, compressedFileInfo.Length / 1024, compressionRatio);
         }
@@ -502,8 +502,7 @@ namespace SIDEXIS_iX_Server.Sidexis_4
 
         public string UpdateMhdHeaderString(string mhdHeader)
         {
-            string header = mhdHeader.Replace("MET_USHORT", "MET_UCHAR");
-            return header;
+            return mhdHeader.Replace("MET_USHORT", "MET_UCHAR");
         }
 
         /// <summary>

@@ -47,8 +47,7 @@ namespace SIDEXIS_iX_Server.Templates
             {
                 _Reporter.Diagnose("get templates=" + TemplatePath);
                 XmlDocument xmlDocument = new XmlDocument();
-                XmlDeclaration xmldecl;
-                xmldecl = xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null);
+                XmlDeclaration xmldecl = xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null);
                 XmlElement mainNode = xmlDocument.CreateElement("FILES");
                 // Inserting before a null DocumentElement appends the declaration, so it ends up
                 // ahead of the FILES root.
@@ -102,8 +101,7 @@ namespace SIDEXIS_iX_Server.Templates
                     return null;
                 }
 
-                Stream fs = File.OpenRead(filepath);
-                return fs;
+                return File.OpenRead(filepath);
             }
             catch (Exception ex)
             {
